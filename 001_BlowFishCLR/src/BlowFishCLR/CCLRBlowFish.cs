@@ -1,0 +1,28 @@
+using System;
+using System.Reflection;
+
+namespace BlowFishCLR {
+  public class CCLRBlowFish {
+
+    unsafe CBlowFish* m_pBlowFish;
+
+    unsafe public void Initialize(sbyte* strkey, int ikeybytes) {
+      Module1.Initialize(m_pBlowFish, strkey, ikeybytes);
+    }
+    unsafe public uint GetOutputLength(uint dwInputLong) {
+      uint outputLength = Module1.GetOutputLength(m_pBlowFish, dwInputLong);
+      return outputLength;
+    }
+    unsafe public uint Encode(byte* pbyPlaintext, byte* pbyCiphertext, uint dwPlaintextSize) {
+      uint encodedLength = Module1.Encode(m_pBlowFish, pbyPlaintext, pbyCiphertext, dwPlaintextSize);
+      return encodedLength;
+    }
+    unsafe public void Decode(byte* pbyCiphertext, byte* pbyPlaintext, uint dwCipherSize) {
+      Module1.Decode(m_pBlowFish, pbyCiphertext, pbyPlaintext, dwCipherSize);
+    }
+    public void Dispose() {
+      System.GC.SuppressFinalize(this);
+      typeof(CCLRBlowFish).GetMethod("Finalize", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(this, null);
+    }
+  }
+}
