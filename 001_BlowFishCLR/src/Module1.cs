@@ -5,24 +5,24 @@ using System.Security;
 
 internal partial class Module1
 {
-	[DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("libc", EntryPoint="free", CallingConvention=CallingConvention.Cdecl, SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void delete(void* p0);
-	[DllImport("", CallingConvention=CallingConvention.Cdecl, SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("libc", EntryPoint="malloc", CallingConvention=CallingConvention.Cdecl, SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void* @new(uint p0);
 
 	internal unsafe static CBlowFish* ConstructBlowFish(CBlowFish* pThis)
 	{
 		uint* pArray = (uint*)@new(18u * 4u);
-		*(int*)pThis = (int)((void*)pArray);
+		*(IntPtr*)pThis = (IntPtr)((void*)pArray);
 		uint* sBoxes = (uint*)@new(4u * 1024u);
-		*(int*)((void*)((IntPtr)pThis + 4)) = (int)((void*)sBoxes);
+		*(IntPtr*)((void*)((IntPtr)pThis + IntPtr.Size)) = (IntPtr)((void*)sBoxes);
 		return pThis;
 	}
 
 	internal unsafe static void DestructBlowFish(CBlowFish* pThis)
 	{
-		delete((void*)(*(int*)pThis));
-		delete((void*)(*(int*)((void*)((IntPtr)pThis + 4))));
+		delete((void*)(*(IntPtr*)pThis));
+		delete((void*)(*(IntPtr*)((void*)((IntPtr)pThis + IntPtr.Size))));
 	}
 
 	internal unsafe static uint GetOutputLength(CBlowFish* pThis, uint lInputLong)

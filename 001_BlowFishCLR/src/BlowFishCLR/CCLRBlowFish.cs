@@ -6,6 +6,15 @@ namespace BlowFishCLR {
 
     unsafe CBlowFish* m_pBlowFish;
 
+    unsafe public CCLRBlowFish() {
+      CBlowFish* pBlowFish = (CBlowFish*)Module1.@new((uint)sizeof(CBlowFish));
+      m_pBlowFish = Module1.ConstructBlowFish(pBlowFish);
+    }
+    unsafe ~CCLRBlowFish() {
+      Module1.DestructBlowFish(m_pBlowFish);
+      Module1.delete(m_pBlowFish);
+    }
+
     unsafe public void Initialize(sbyte* strkey, int ikeybytes) {
       Module1.Initialize(m_pBlowFish, strkey, ikeybytes);
     }
