@@ -380,7 +380,7 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
                 bindingHTTP.Elements.Add(httpElement); 
                 // An empty relative address resolves against the http base address from
                 // GetServiceUriList, which has the matching scheme.
-                ServiceEndpoint epFTP = host.AddServiceEndpoint(strContractName, bindingHTTP, "");
+                ServiceEndpoint epFTP = host.AddServiceEndpoint(strContractName, new CustomBinding(bindingHTTP.Elements), "");
                 epFTP.Name = "BasicHttpBinding_I" + strServiceName; 
                 // This allows metadata to be fetched with HTTP GET, and a "mex" endpoint is added
                 // relative to the http base address. Metadata is published only when plain HTTP is
