@@ -155,7 +155,7 @@ public class ServerHostedTests : IDisposable
             string strBody = new string('x', 4000);
             BufferManager objBuffers = BufferManager.CreateBufferManager(0, int.MaxValue);
             ArraySegment<byte> objWire = objEncoder.WriteMessage(Message.CreateMessage(objEncoder.MessageVersion, "urn:test", strBody), int.MaxValue, objBuffers, 16);
-            Assert.Equal(new byte[] { 0x1F, 0x8B }, objWire.Skip(0).Take(2).ToArray());
+            Assert.Equal(new byte[] { 0x1F, 0x8B }, objWire.Take(2).ToArray());
             Assert.True(objWire.Count < 1000);
             MemoryStream objPlain = new MemoryStream();
             new GZipStream(new MemoryStream(objWire.Array, objWire.Offset, objWire.Count), CompressionMode.Decompress).CopyTo(objPlain);
