@@ -71,13 +71,7 @@ namespace COM.Dynamsoft.SCM.Framework
                 using (NpgsqlCommand objCommand = new NpgsqlCommand("SELECT version FROM server_version", objConnection))
                 {
                     objConnection.Open();
-                    string strDBVersion = Convert.ToString(objCommand.ExecuteScalar());
-                    if (strDBVersion != GetFilesVersion())
-                    {
-                        ServerLogHelper.WriteNormalLog(MethodBase.GetCurrentMethod(), "Database version " + strDBVersion + " differs from " + GetFilesVersion() + ".");
-                        return false;
-                    }
-                    return true;
+                    return Convert.ToString(objCommand.ExecuteScalar()) == GetFilesVersion();
                 }
             }
             catch (Exception exp)
