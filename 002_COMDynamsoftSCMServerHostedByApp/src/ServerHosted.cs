@@ -231,7 +231,7 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
             } 
             if (m_bStartNetTcpPort)
             {
-                if (m_bStartUnSecurePort)
+                if (m_bStartUnSecurePort || m_bStartSecurePort)
                 {
                     strRet += " and [";  
                 }
@@ -239,7 +239,7 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
             }
             if (m_bStartNetTcpSSLPort)
             {
-                if (m_bStartUnSecurePort)
+                if (m_bStartUnSecurePort || m_bStartSecurePort || m_bStartNetTcpPort)
                 {
                     strRet += " and [";  
                 }
@@ -394,11 +394,9 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
                 CustomBinding bindingSSL = new CustomBinding();
                 MessageEncodingBindingElement messageElement = this.GetMessageEncodingBindingElement(false, isCompression); 
                 bindingSSL.Elements.Add(messageElement); 
-                // TLS is applied by this stream element, which sits between the encoder and the
-                // transport. The order in which elements are added is the order of the binding
-                // stack: encoder, then security, then transport.
-                SslStreamSecurityBindingElement sslElement = new SslStreamSecurityBindingElement();
-                bindingSSL.Elements.Add(sslElement);
+                // TLS is applied by the HTTPS transport itself: an HTTP transport takes no stream
+                // security element. The order in which elements are added is the order of the
+                // binding stack: encoder, then transport.
                 HttpsTransportBindingElement httpsElement = new HttpsTransportBindingElement();
                 httpsElement.MaxBufferPoolSize = 1024 * 1024 * 64;
                 httpsElement.MaxBufferSize = 1024 * 1024 * 64;
@@ -489,7 +487,15 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
                 {
                     if (objSystemServiceHost.State == CommunicationState.Opened)
                     {
-                        objSystemServiceHost.Close();
+                        try
+                        {
+                            objSystemServiceHost.Close();
+                        }
+                        catch (Exception)
+                        {
+                            //// A host that fails to close is aborted, so the other hosts still stop.
+                            objSystemServiceHost.Abort();
+                        }
                     }
                     else
                     {
@@ -556,7 +562,15 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
             {
                 if (objServiceHost.State == CommunicationState.Opened)
                 {
-                    objServiceHost.Close();
+                    try
+                    {
+                        objServiceHost.Close();
+                    }
+                    catch (Exception)
+                    {
+                        //// A host that fails to close is aborted, so the other hosts still stop.
+                        objServiceHost.Abort();
+                    }
                 }
                 else
                 {

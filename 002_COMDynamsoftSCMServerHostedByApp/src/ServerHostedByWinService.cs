@@ -40,7 +40,7 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.ServiceName = "Dynamsoft SCM Anywhere Standalone 1.0";
+            this.ServiceName = "Dynamsoft SCM Anywhere Standalone 2.3.0";
             this.AutoLog = false;
         }
 
