@@ -487,15 +487,7 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
                 {
                     if (objSystemServiceHost.State == CommunicationState.Opened)
                     {
-                        try
-                        {
-                            objSystemServiceHost.Close();
-                        }
-                        catch (Exception)
-                        {
-                            //// A host that fails to close is aborted, so the other hosts still stop.
-                            objSystemServiceHost.Abort();
-                        }
+                        CloseServiceHost(objSystemServiceHost);
                     }
                     else
                     {
