@@ -45,12 +45,12 @@ internal partial class Module1
 
 	private unsafe static uint* GetPArray(CBlowFish* pThis)
 	{
-		return (uint*)((void*)(*(IntPtr*)pThis));
+		return (uint*)*(IntPtr*)pThis;
 	}
 
 	private unsafe static uint* GetSBoxes(CBlowFish* pThis)
 	{
-		return (uint*)((void*)(*(IntPtr*)((void*)((IntPtr)pThis + IntPtr.Size))));
+		return (uint*)*(IntPtr*)((IntPtr)pThis + IntPtr.Size);
 	}
 
 	internal unsafe static void Initialize(CBlowFish* pThis, sbyte* key, int keyBytes)

@@ -6,23 +6,23 @@ using System.Security;
 internal partial class Module1
 {
 	[DllImport("libc", EntryPoint="free", CallingConvention=CallingConvention.Cdecl, SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)]
-	public static extern unsafe void delete(void* p0);
+	public static extern unsafe void delete(void* pBlock);
 	[DllImport("libc", EntryPoint="malloc", CallingConvention=CallingConvention.Cdecl, SetLastError=true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)]
-	public static extern unsafe void* @new(uint p0);
+	public static extern unsafe void* @new(uint dwSize);
 
 	internal unsafe static CBlowFish* ConstructBlowFish(CBlowFish* pThis)
 	{
 		uint* pArray = (uint*)@new(18u * 4u);
-		*(IntPtr*)pThis = (IntPtr)((void*)pArray);
+		*(IntPtr*)pThis = (IntPtr)pArray;
 		uint* sBoxes = (uint*)@new(4u * 1024u);
-		*(IntPtr*)((void*)((IntPtr)pThis + IntPtr.Size)) = (IntPtr)((void*)sBoxes);
+		*(IntPtr*)((IntPtr)pThis + IntPtr.Size) = (IntPtr)sBoxes;
 		return pThis;
 	}
 
 	internal unsafe static void DestructBlowFish(CBlowFish* pThis)
 	{
-		delete((void*)(*(IntPtr*)pThis));
-		delete((void*)(*(IntPtr*)((void*)((IntPtr)pThis + IntPtr.Size))));
+		delete((void*)*(IntPtr*)pThis);
+		delete((void*)*(IntPtr*)((IntPtr)pThis + IntPtr.Size));
 	}
 
 	internal unsafe static uint GetOutputLength(CBlowFish* pThis, uint lInputLong)
@@ -43,7 +43,7 @@ internal partial class Module1
 	internal unsafe static uint Encode(CBlowFish* pThis, byte* pbyPlaintext, byte* pbyCiphertext, uint dwPlaintextSize)
 	{
 		int sameBuffer;
-		if ((IntPtr)pbyPlaintext == (IntPtr)pbyCiphertext)
+		if (pbyPlaintext == pbyCiphertext)
 		{
 			sameBuffer = 1;
 		}
@@ -58,7 +58,7 @@ internal partial class Module1
 			{
 				if (offset + 7u < dwPlaintextSize)
 				{
-					EncipherBlock(pThis, (uint*)((void*)pbyPlaintext), (uint*)((void*)((IntPtr)pbyPlaintext + 4)));
+					EncipherBlock(pThis, (uint*)pbyPlaintext, (uint*)(pbyPlaintext + 4));
 				}
 				else
 				{
@@ -69,7 +69,7 @@ internal partial class Module1
 						*ptr = 0;
 						ptr++;
 					}
-					EncipherBlock(pThis, (uint*)((void*)pbyPlaintext), (uint*)((void*)((IntPtr)pbyPlaintext + 4)));
+					EncipherBlock(pThis, (uint*)pbyPlaintext, (uint*)(pbyPlaintext + 4));
 				}
 				pbyPlaintext += 8;
 			}
@@ -85,7 +85,7 @@ internal partial class Module1
 						target++;
 						source++;
 					}
-					EncipherBlock(pThis, (uint*)((void*)pbyCiphertext), (uint*)((void*)((IntPtr)pbyCiphertext + 4)));
+					EncipherBlock(pThis, (uint*)pbyCiphertext, (uint*)(pbyCiphertext + 4));
 				}
 				else
 				{
@@ -103,20 +103,19 @@ internal partial class Module1
 						*target = 0;
 						target++;
 					}
-					EncipherBlock(pThis, (uint*)((void*)pbyCiphertext), (uint*)((void*)((IntPtr)pbyCiphertext + 4)));
+					EncipherBlock(pThis, (uint*)pbyCiphertext, (uint*)(pbyCiphertext + 4));
 				}
 				pbyPlaintext += 8;
 				pbyCiphertext += 8;
 			}
 		}
-		uint result = outputSize;
-		return result;
+		return outputSize;
 	}
 
 	internal unsafe static void Decode(CBlowFish* pThis, byte* pbyCiphertext, byte* pbyPlaintext, uint dwCipherSize)
 	{
 		int sameBuffer;
-		if ((IntPtr)pbyCiphertext == (IntPtr)pbyPlaintext)
+		if (pbyCiphertext == pbyPlaintext)
 		{
 			sameBuffer = 1;
 		}
@@ -128,7 +127,7 @@ internal partial class Module1
 		{
 			if (sameBuffer != 0)
 			{
-				DecipherBlock(pThis, (uint*)((void*)pbyCiphertext), (uint*)((void*)((IntPtr)pbyCiphertext + 4)));
+				DecipherBlock(pThis, (uint*)pbyCiphertext, (uint*)(pbyCiphertext + 4));
 				pbyCiphertext += 8;
 			}
 			else
@@ -141,7 +140,7 @@ internal partial class Module1
 					target++;
 					source++;
 				}
-				DecipherBlock(pThis, (uint*)((void*)pbyPlaintext), (uint*)((void*)((IntPtr)pbyPlaintext + 4)));
+				DecipherBlock(pThis, (uint*)pbyPlaintext, (uint*)(pbyPlaintext + 4));
 				pbyCiphertext += 8;
 				pbyPlaintext += 8;
 			}

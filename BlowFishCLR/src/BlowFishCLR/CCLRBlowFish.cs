@@ -19,12 +19,10 @@ namespace BlowFishCLR {
       Module1.Initialize(m_pBlowFish, strkey, ikeybytes);
     }
     unsafe public uint GetOutputLength(uint dwInputLong) {
-      uint outputLength = Module1.GetOutputLength(m_pBlowFish, dwInputLong);
-      return outputLength;
+      return Module1.GetOutputLength(m_pBlowFish, dwInputLong);
     }
     unsafe public uint Encode(byte* pbyPlaintext, byte* pbyCiphertext, uint dwPlaintextSize) {
-      uint encodedLength = Module1.Encode(m_pBlowFish, pbyPlaintext, pbyCiphertext, dwPlaintextSize);
-      return encodedLength;
+      return Module1.Encode(m_pBlowFish, pbyPlaintext, pbyCiphertext, dwPlaintextSize);
     }
     unsafe public void Decode(byte* pbyCiphertext, byte* pbyPlaintext, uint dwCipherSize) {
       Module1.Decode(m_pBlowFish, pbyCiphertext, pbyPlaintext, dwCipherSize);
