@@ -317,7 +317,7 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
             string strContractName = "COM.Dynamsoft.SCM.WebService.I" + strServiceName;
 
             //// Get the certificate for endpoint identity 
-            bool bGiveCredentialsLogger = false;
+            bool bHasServiceCertificate = false;
             // A certificate is looked up only when HTTPS or net.tcp SSL is enabled. The current
             // user's personal store is tried first, then the local machine's. The first match by
             // subject name is used.
@@ -327,23 +327,23 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
                 store.Open(OpenFlags.ReadOnly);
                 try
                 {
-                    X509Certificate2Collection sellected = (X509Certificate2Collection)store.Certificates.Find(X509FindType.FindBySubjectName, "www.scmserver.example", false);
+                    X509Certificate2Collection sellected = store.Certificates.Find(X509FindType.FindBySubjectName, "www.scmserver.example", false);
                     if (sellected.Count > 0)
                     {
                         X509Certificate2 sslCert = sellected[0];
                         host.Credentials.ServiceCertificate.Certificate = sslCert;
-                        bGiveCredentialsLogger = true;
+                        bHasServiceCertificate = true;
                     }
                     else
                     { 
                         store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                         store.Open(OpenFlags.ReadOnly);
-                        sellected = (X509Certificate2Collection)store.Certificates.Find(X509FindType.FindBySubjectName, "www.scmserver.example", false);
+                        sellected = store.Certificates.Find(X509FindType.FindBySubjectName, "www.scmserver.example", false);
                         if (sellected.Count > 0)
                         {
                             X509Certificate2 sslCert = sellected[0];
                             host.Credentials.ServiceCertificate.Certificate = sslCert;
-                            bGiveCredentialsLogger = true;
+                            bHasServiceCertificate = true;
                         }
                     }
                 }
@@ -356,7 +356,7 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
             // Without a certificate, net.tcp SSL is turned off on this instance. Because the flag
             // stays cleared, every service added after this one also skips its net.tcp SSL
             // endpoint. The HTTPS endpoint is still added further down.
-            if (!bGiveCredentialsLogger)
+            if (!bHasServiceCertificate)
             {
                 m_bStartNetTcpSSLPort = false;
                 ServerLogHelper.WriteNormalLog(System.Reflection.MethodBase.GetCurrentMethod(), "Cannot find CA. SSL for TCP will be invalid.");
@@ -380,8 +380,8 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
                 bindingHTTP.Elements.Add(httpElement); 
                 // An empty relative address resolves against the http base address from
                 // GetServiceUriList, which has the matching scheme.
-                ServiceEndpoint epFTP = host.AddServiceEndpoint(strContractName, new CustomBinding(bindingHTTP.Elements), "");
-                epFTP.Name = "BasicHttpBinding_I" + strServiceName; 
+                ServiceEndpoint epHTTP = host.AddServiceEndpoint(strContractName, new CustomBinding(bindingHTTP.Elements), "");
+                epHTTP.Name = "BasicHttpBinding_I" + strServiceName; 
                 // This allows metadata to be fetched with HTTP GET, and a "mex" endpoint is added
                 // relative to the http base address. Metadata is published only when plain HTTP is
                 // enabled.
@@ -424,7 +424,7 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
             if (m_bStartNetTcpSSLPort)
             {
                 // Nettcp With SSL
-                if (bGiveCredentialsLogger)
+                if (bHasServiceCertificate)
                 {
                     CustomBinding bindingTcpSSL = new CustomBinding();
                     MessageEncodingBindingElement messageElement = this.GetMessageEncodingBindingElement(true, isCompression);
@@ -592,8 +592,7 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
             }
             else
             {
-                MtomMessageEncodingBindingElement gzBind = this.GetMtomEncoding();
-                return gzBind;
+                return this.GetMtomEncoding();
             }
         }
 
@@ -606,9 +605,7 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
             binaryEncoding.ReaderQuotas.MaxBytesPerRead = 1024 * 1024 * 64;
             binaryEncoding.ReaderQuotas.MaxNameTableCharCount = 1024 * 1024;
             binaryEncoding.ReaderQuotas.MaxStringContentLength = 284288;
-            GZipMessageEncodingBindingElement gzi = new GZipMessageEncodingBindingElement(binaryEncoding);
-
-            return gzi;
+            return new GZipMessageEncodingBindingElement(binaryEncoding);
         }
 
         public GZipMessageEncodingBindingElement GetGZipTextEncoding()
@@ -623,9 +620,7 @@ namespace COM.Dynamsoft.SCM.ServerHostedByApp
             textEncoding.ReaderQuotas.MaxNameTableCharCount = 1024 * 1024;
             textEncoding.ReaderQuotas.MaxStringContentLength = 284288;
              
-            GZipMessageEncodingBindingElement gzi = new GZipMessageEncodingBindingElement(textEncoding);
-
-            return gzi;
+            return new GZipMessageEncodingBindingElement(textEncoding);
         }
 
         public MtomMessageEncodingBindingElement GetMtomEncoding()
